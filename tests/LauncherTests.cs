@@ -104,10 +104,12 @@ public class LauncherTests
     public void ASecondCopyExitsQuietly()
     {
         Ui.Fresh();
-        var other = new Mutex(true, "Local\\Belreno.Labradors.Setup");
-        // --check would give 0 here as well, so a missing module shows which path ran.
-        Ui.Without(Path.Combine("voiceforge", "app", "main.py"), () => Ui.Main(c => exit = c, "--check").Join());
-        other.ReleaseMutex();
+        using (var other = new Mutex(true, "Local\\Belreno.Labradors.Setup"))
+        {
+            // --check would give 0 here as well, so a missing module shows which path ran.
+            Ui.Without(Path.Combine("voiceforge", "app", "main.py"), () => Ui.Main(c => exit = c, "--check").Join());
+            other.ReleaseMutex();
+        }
         Assert.Equal(0, exit);
     }
 }
