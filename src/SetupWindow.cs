@@ -319,6 +319,8 @@ sealed class SetupWindow : Form
         // pipe buffer could stall the script.
         psi.RedirectStandardError = true;
 
+        // A retry starts a new process, so the previous one is disposed first to release its handles.
+        if (child != null) child.Dispose();
         child = new Process();
         child.StartInfo = psi;
         child.EnableRaisingEvents = true;
@@ -326,6 +328,9 @@ sealed class SetupWindow : Form
         child.ErrorDataReceived += (s, a) => Append(a.Data);
         child.Exited += (s, a) =>
         {
+            // Exited can fire before the redirected output is read to its end. WaitForExit drains
+            // it first, so the SETUP FAILED line and the last lines arrive before the result.
+            child.WaitForExit();
             // Exited fires on a background thread and can outlive the form. Once the handle is
             // gone there is no UI left to update, so the result is dropped.
             if (IsDisposed || !IsHandleCreated) return;
@@ -447,6 +452,8 @@ sealed class SetupWindow : Form
                 using (var p = Process.Start(psi)) p.WaitForExit();
             }
         }
+        // After a run the process has exited and its result is shown, so it is released here.
+        else if (child != null) child.Dispose();
         pulse.Stop();
         if (log != null) { log.Dispose(); log = null; }
     }
