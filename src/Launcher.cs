@@ -75,7 +75,7 @@ internal static class Launcher
                     return File.Exists(Path.Combine(Root, "voiceforge", "app", "main.py")) && File.Exists(Path.Combine(Root, "scripts", "windows", "prepare-runtime.ps1")) ? 0 : 2;
                 bool demo = args.Length >= 1 && args[0] == "--demo";
                 // In demo mode the second argument, if present, is handed to the setup window.
-                string skipFrom = demo && args.Length >= 2 ? args[1] : null;
+                string screenshot = demo && args.Length >= 2 ? args[1] : null;
                 // Launches straight away only when not in demo, the runtime is ready and the sole
                 // argument is not --repair.
                 if (!demo && Ready && !(args.Length == 1 && args[0] == "--repair"))
@@ -85,7 +85,7 @@ internal static class Launcher
                 }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new SetupWindow(demo, skipFrom));
+                Application.Run(new SetupWindow(demo, screenshot));
                 return 0;
             }
             catch (Exception ex)
