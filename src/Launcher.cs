@@ -48,16 +48,16 @@ internal static class Launcher
 
     internal static void Launch()
     {
-        var i = new ProcessStartInfo(Python, "-m voiceforge.app.main") { WorkingDirectory = Root, UseShellExecute = false, CreateNoWindow = true };
+        var psi = new ProcessStartInfo(Python, "-m voiceforge.app.main") { WorkingDirectory = Root, UseShellExecute = false, CreateNoWindow = true };
         // Rebuilds PATH from the machine and user values, dropping anything this process
         // inherited.
-        i.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) + ";" + Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User);
-        string f = Path.Combine(Root, "runtime", ManifestHash.Substring(0, 16), "ffmpeg", "bin");
+        psi.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) + ";" + Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User);
+        string ffmpegBin = Path.Combine(Root, "runtime", ManifestHash.Substring(0, 16), "ffmpeg", "bin");
         // The bundled FFmpeg goes first on PATH so it wins over any other copy.
-        i.EnvironmentVariables["PATH"] = f + ";" + i.EnvironmentVariables["PATH"];
-        i.EnvironmentVariables["TMOL_FFMPEG_PATH"] = Path.Combine(f, "ffmpeg.exe");
-        i.EnvironmentVariables["IMAGEIO_FFMPEG_EXE"] = Path.Combine(f, "ffmpeg.exe");
-        Process.Start(i);
+        psi.EnvironmentVariables["PATH"] = ffmpegBin + ";" + psi.EnvironmentVariables["PATH"];
+        psi.EnvironmentVariables["TMOL_FFMPEG_PATH"] = Path.Combine(ffmpegBin, "ffmpeg.exe");
+        psi.EnvironmentVariables["IMAGEIO_FFMPEG_EXE"] = Path.Combine(ffmpegBin, "ffmpeg.exe");
+        Process.Start(psi);
     }
 
     [STAThread]
