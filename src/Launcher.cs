@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
