@@ -175,7 +175,7 @@ sealed class SetupWindow : Form
         pulse.Tick += (s, e) =>
         {
             // Each tick moves phase forward by 33/2600, so one full fade cycle lasts about 2.6 s.
-            phase += 33.0 / 2600.0;
+            phase += pulse.Interval / 2600.0;
             // t swings between 0.30 and 1.0 along a cosine curve, so the text dims but never
             // blends fully into the background. At phase 0, t = 0.30; at phase 0.5, t = 1.0.
             double t = 0.30 + 0.70 * (0.5 - 0.5 * Math.Cos(2.0 * Math.PI * phase));
